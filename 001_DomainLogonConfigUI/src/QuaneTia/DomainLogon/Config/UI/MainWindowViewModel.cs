@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 
 using QuaneTia.DomainLogon.Config;
-using QuaneTia.DomainLogon.Config.Serializer;
 
 namespace QuaneTia.DomainLogon.Config.UI
 {

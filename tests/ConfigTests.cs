@@ -1,34 +1,19 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using QuaneTia.DomainLogon.Config;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
     public class ConfigTests
     {
-        public static DomainLogonConfigData Config(string key = "key", string port = "443", string[] gateways = null,
-            string[] ips = null, string[] usernames = null)
-        {
-            var config = DomainLogonConfigData.GetDefaultConfig();
-            config.GatewayAPIKey = key;
-            config.GatewayPort = port;
-            config.GatewayAddresses = new List<string>(gateways ?? new string[0]);
-            config.IPAddressExclusions = new List<string>(ips ?? new string[0]);
-            config.UsernameExclusions = new List<string>(usernames ?? new string[0]);
-            return config;
-        }
-
         [Fact]
         public void SaveThenLoadGivesBackEverySetting()
         {
-            var config = Config("secret", "8443", new[] { "gw1", "gw2" }, new[] { "10.0.0.1" }, new[] { "svc.*" });
+            var config = Helpers.Config("secret", "8443", new[] { "gw1", "gw2" }, new[] { "10.0.0.1" }, new[] { "svc.*" });
             config.AllowInsecureSSL = true;
             // A shorter save must not leave bytes of the longer one before it behind.
-            Config(new string('x', 500)).Save();
+            Helpers.Config(new string('x', 500)).Save();
             config.Save();
 
             var loaded = DomainLogonConfigData.LoadOrDefault();
@@ -45,7 +30,7 @@ namespace Tests
         public void LoadOrDefaultFallsBackWhenFileIsMissingOrMalformed()
         {
             var file = DomainLogonConfigData.GetConfigurationFilename();
-            Config("secret").Save();
+            Helpers.Config("secret").Save();
             File.Delete(file);
             AssertDefault(DomainLogonConfigData.LoadOrDefault());
 
@@ -64,7 +49,7 @@ namespace Tests
         [Fact]
         public void ExcludeUsernameMatchesWholeNameInAnyCaseAndSkipsBlanks()
         {
-            var config = Config(usernames: new[] { "  ", "admin|svc.*" });
+            var config = Helpers.Config(usernames: new[] { "  ", "admin|svc.*" });
 
             Assert.Equal("^(admin|svc.*)$", config.ExcludeUsername("ADMIN").ToString());
             Assert.NotNull(config.ExcludeUsername("SvcBackup"));
@@ -76,7 +61,7 @@ namespace Tests
         [Fact]
         public void ExcludeIPMatchesExactly()
         {
-            var config = Config(ips: new[] { "10.0.0.1" });
+            var config = Helpers.Config(ips: new[] { "10.0.0.1" });
 
             Assert.Equal("10.0.0.1", config.ExcludeIP("10.0.0.1"));
             Assert.Null(config.ExcludeIP("10.0.0.10"));
@@ -89,8 +74,8 @@ namespace Tests
         [InlineData("01.2.3.4")]
         public void IPAddressesRejectsWhatIsNotADottedQuad(string invalid)
         {
-            Assert.Equal("10.0.0.1", Config(ips: new[] { "10.0.0.1", " " }).IPAddresses[0].ToString());
-            Assert.Throws<Exception>(() => Config(ips: new[] { "10.0.0.1", invalid }).IPAddresses);
+            Assert.Equal("10.0.0.1", Helpers.Config(ips: new[] { "10.0.0.1", " " }).IPAddresses[0].ToString());
+            Assert.Throws<Exception>(() => Helpers.Config(ips: new[] { "10.0.0.1", invalid }).IPAddresses);
         }
     }
 }

@@ -1,0 +1,21 @@
+using System.Windows;
+using QuaneTia.DomainLogon.Config.UI;
+
+namespace DomainLogonConfigUI
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void Save_Click(object sender, RoutedEventArgs e)
+        {
+            ((MainWindowViewModel)this.DataContext).Data.Save();
+        }
+    }
+}

@@ -23,7 +23,7 @@ namespace Tests
             var response = await new Client(host, GatewayFixture.Key).LogonAsync("CORP\\alice", "10.0.0.5");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("{\"username\":\"CORP\\\\alice\",\"ip_address\":\"10.0.0.5\",\"recorded\":true}",
+            Assert.Equal("{\"username\":\"CORP\\\\alice\",\"ip_address\":\"10.0.0.5\"}",
                 await response.Content.ReadAsStringAsync());
             Assert.Equal("Gateway recorded CORP\\alice at 10.0.0.5", Helpers.Next(this.gateway.Recorded));
             Assert.Equal(HttpStatusCode.Unauthorized, (await new Client(host, "wrong").LogonAsync("CORP\\alice", "10.0.0.5")).StatusCode);

@@ -44,7 +44,7 @@ namespace Tests
 
             Helpers.WriteEvent(log, 4624, "CORP", "alice", "10.0.0.5");
             WaitFor(lines, "Listener got Logon: CORP\\alice at 10.0.0.5",
-                $"Got API response from localhost:{this.gateway.Port}: OK: {{\"username\":\"CORP\\\\alice\",\"ip_address\":\"10.0.0.5\",\"recorded\":true}}");
+                $"Got API response from localhost:{this.gateway.Port}: OK: {{\"username\":\"CORP\\\\alice\",\"ip_address\":\"10.0.0.5\"}}");
             Assert.Equal("Gateway recorded CORP\\alice at 10.0.0.5", Helpers.Next(this.gateway.Recorded));
 
             Helpers.WriteEvent(log, 4624, "CORP", "bob", "10.0.0.9");

@@ -8,8 +8,7 @@ namespace System.Diagnostics.Eventing.Reader
 {
     public enum PathType
     {
-        LogName = 1,
-        FilePath = 2
+        LogName = 1
     }
 
     public class EventLogQuery

@@ -45,10 +45,6 @@ namespace System.Diagnostics.Eventing.Reader
 
         public bool Enabled
         {
-            get
-            {
-                return this.timer != null;
-            }
             set
             {
                 lock (this.seen)

@@ -55,7 +55,7 @@ app.MapPost("/api/domainservice/logon", async (HttpRequest request) =>
     }
 
     Console.WriteLine($"Gateway recorded {username} at {ipAddress}");
-    return Results.Json(new { username = username.ToString(), ip_address = ipAddress.ToString(), recorded = true });
+    return Results.Json(new { username = username.ToString(), ip_address = ipAddress.ToString() });
 });
 
 app.Start();

@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using QuaneTia.DomainLogon.Config;
-using QuaneTia.DomainLogon.Listener;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -52,6 +52,17 @@ namespace Tests
             return next;
         }
 
+        /// <summary>
+        /// The next item, once no other follows it for half a second.
+        /// </summary>
+        public static T Only<T>(BlockingCollection<T> items)
+        {
+            var next = Next(items);
+            Thread.Sleep(500);
+            Assert.Empty(items);
+            return next;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Concurrent;
-using System.Threading;
 using QuaneTia.DomainLogon.Listener;
 using Xunit;
 
@@ -21,11 +19,9 @@ namespace Tests
                 Helpers.WriteEvent(log, 4625, "CORP", "mallory", "10.0.0.6");
                 Helpers.WriteEvent(log, 4624, "CORP", "alice", "10.0.0.5");
 
-                var logon = Helpers.Next(logons);
+                var logon = Helpers.Only(logons);
                 Assert.Equal("CORP\\alice", logon.Username);
                 Assert.Equal("10.0.0.5", logon.IPAddress);
-                Thread.Sleep(500);
-                Assert.Empty(logons);
             }
         }
     }

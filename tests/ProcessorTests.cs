@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
-using System.Threading;
 using QuaneTia.DomainLogon.Config;
 using QuaneTia.DomainLogon.Listener;
 using Xunit;
@@ -37,10 +36,7 @@ namespace Tests
 
             Helpers.WriteEvent(log, 4624, "CORP", user, ip);
 
-            var outcome = Helpers.Next(outcomes);
-            Thread.Sleep(500);
-            Assert.Empty(outcomes);
-            return outcome;
+            return Helpers.Only(outcomes);
         }
 
         private DomainLogonConfigData Config(string key = GatewayFixture.Key, string[] ips = null, string[] usernames = null)

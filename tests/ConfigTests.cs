@@ -24,6 +24,9 @@ namespace Tests
             Assert.Equal(new[] { "10.0.0.1" }, loaded.IPAddressExclusions);
             Assert.Equal(new[] { "svc.*" }, loaded.UsernameExclusions);
             Assert.True(loaded.AllowInsecureSSL);
+
+            // A save that fails to write the file tells its caller.
+            Assert.Throws<InvalidOperationException>(() => Helpers.Config("key\uD800").Save());
         }
 
         [Fact]

@@ -93,9 +93,9 @@ namespace Tests
         }
 
         [Fact]
-        public void AllowInsecureSSLInstallsACallbackThatAcceptsAnyCertificate()
+        public void AllowInsecureSSLAcceptsAnyCertificateFromTheGatewaysOnly()
         {
-            var config = Helpers.Config();
+            var config = Helpers.Config(gateways: new[] { "localhost" });
             config.AllowInsecureSSL = true;
             config.Save();
             Helpers.NewEventLog();
@@ -103,7 +103,9 @@ namespace Tests
 
             new LogonProcessor();
 
-            Assert.True(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            var callback = ServicePointManager.ServerCertificateValidationCallback;
+            Assert.True(callback(WebRequest.Create("https://localhost:8443/api/domainservice/logon"), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(callback(WebRequest.Create("https://other.example/"), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
             ServicePointManager.ServerCertificateValidationCallback = null;
         }
     }

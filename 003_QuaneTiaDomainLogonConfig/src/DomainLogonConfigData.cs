@@ -105,6 +105,7 @@ namespace QuaneTia.DomainLogon.Config
 			catch (Exception e)
 			{
 				Console.WriteLine(e);
+				throw;
 			}
 			finally
 			{

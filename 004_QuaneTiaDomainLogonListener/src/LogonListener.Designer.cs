@@ -17,6 +17,10 @@ namespace QuaneTia.DomainLogon.Listener
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                Watcher.Dispose();
+            }
             base.Dispose(disposing);
         }
 

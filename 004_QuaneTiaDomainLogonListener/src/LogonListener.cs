@@ -61,6 +61,12 @@ namespace QuaneTia.DomainLogon.Listener
         /// <param name="e">Includes the EventLogRecord for the occurring event</param>
         private void Watcher_EventRecordWritten(object sender, EventRecordWrittenEventArgs e)
         {
+            // On a read error the watcher gives no record, only EventException: there is no sign-in to raise.
+            if (e.EventRecord == null)
+            {
+                return;
+            }
+
             var record = XDocument.Parse(e.EventRecord.ToXml());
             XNamespace ns = "http://schemas.microsoft.com/win/2004/08/events/event";
 
@@ -70,7 +76,7 @@ namespace QuaneTia.DomainLogon.Listener
             string domainName = properties.Single(property => property.Attribute("Name").Value.Equals("TargetDomainName")).Value;
             string username = properties.Single(property => property.Attribute("Name").Value.Equals("TargetUserName")).Value;
 
-            Logon(this, new LogonEventArgs()
+            Logon?.Invoke(this, new LogonEventArgs()
             {
                 Original = e.EventRecord,
                 Username = $"{domainName}\\{username}",

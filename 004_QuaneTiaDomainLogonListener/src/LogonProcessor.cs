@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using QuaneTia.LogonAPI.Client;
 using QuaneTia.DomainLogon.Config;
 
@@ -25,7 +27,7 @@ namespace QuaneTia.DomainLogon.Listener
 
             if (Config.AllowInsecureSSL)
             {
-                ServicePointManager.ServerCertificateValidationCallback += delegate { return true; };
+                ServicePointManager.ServerCertificateValidationCallback += AcceptCertificate;
             }
 
             InitializeComponent();
@@ -37,12 +39,23 @@ namespace QuaneTia.DomainLogon.Listener
 
             if (Config.AllowInsecureSSL)
             {
-                ServicePointManager.ServerCertificateValidationCallback += delegate { return true; };
+                ServicePointManager.ServerCertificateValidationCallback += AcceptCertificate;
             }
 
             container.Add(this);
 
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// With AllowInsecureSSL, any certificate from a configured gateway is accepted; every other
+        /// host in the process keeps the usual check.
+        /// </summary>
+        private bool AcceptCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        {
+            var request = sender as HttpWebRequest;
+            return errors == SslPolicyErrors.None || (request != null &&
+                Config.GatewayAddresses.Any(gateway => gateway.Trim().Equals(request.RequestUri.Host, StringComparison.OrdinalIgnoreCase)));
         }
 
         private void LogonListener_Logon(object sender, LogonEventArgs e)
@@ -53,7 +66,7 @@ namespace QuaneTia.DomainLogon.Listener
             }
             catch (Exception exception)
             {
-                LogonProcessorException(this, new LogonProcessorExeceptionEventArgs()
+                LogonProcessorException?.Invoke(this, new LogonProcessorExeceptionEventArgs()
                 {
                     Logon = e,
                     Reason = exception.ToString()
@@ -66,7 +79,7 @@ namespace QuaneTia.DomainLogon.Listener
             var excludedIP = Config.ExcludeIP(e.IPAddress);
             if (excludedIP != null)
             {
-                LogonExcluded(this, new LogonExcludedEventArgs()
+                LogonExcluded?.Invoke(this, new LogonExcludedEventArgs()
                 {
                     Logon = e,
                     Reason = $"IP excluded"
@@ -78,7 +91,7 @@ namespace QuaneTia.DomainLogon.Listener
             var excludedUsername = Config.ExcludeUsername(e.Username);
             if (excludedUsername != null)
             {
-                LogonExcluded(this, new LogonExcludedEventArgs()
+                LogonExcluded?.Invoke(this, new LogonExcludedEventArgs()
                 {
                     Logon = e,
                     Reason = $"Username excluded: matched pattern {excludedUsername}"
@@ -119,7 +132,7 @@ namespace QuaneTia.DomainLogon.Listener
                     {
                         List<string> messageParts = new List<string>();
 
-                        Exception innerException = exception.InnerException;
+                        Exception innerException = exception.InnerException ?? exception;
                         while (innerException != null)
                         {
                             if (!string.IsNullOrEmpty(innerException.Message))
@@ -132,7 +145,7 @@ namespace QuaneTia.DomainLogon.Listener
 
                         string innerMessage = string.Join("\n    ", messageParts);
 
-                        LogonAPIException(this, new LogonAPIExceptionEventArgs()
+                        LogonAPIException?.Invoke(this, new LogonAPIExceptionEventArgs()
                         {
                             APIHost = host,
                             LogonEvent = e,
@@ -145,7 +158,7 @@ namespace QuaneTia.DomainLogon.Listener
 
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        LogonAPISuccess(this, new LogonAPIResponseEventArgs()
+                        LogonAPISuccess?.Invoke(this, new LogonAPIResponseEventArgs()
                         {
                             APIHost = host,
                             LogonEvent = e,
@@ -154,7 +167,7 @@ namespace QuaneTia.DomainLogon.Listener
                     }
                     else
                     {
-                        LogonAPIError(this, new LogonAPIResponseEventArgs()
+                        LogonAPIError?.Invoke(this, new LogonAPIResponseEventArgs()
                         {
                             APIHost = host,
                             LogonEvent = e,

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using QuaneTia.DomainLogon.Config.UI;
 
@@ -15,7 +16,14 @@ namespace DomainLogonConfigUI
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            ((MainWindowViewModel)this.DataContext).Data.Save();
+            try
+            {
+                ((MainWindowViewModel)this.DataContext).Data.Save();
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(this, exception.Message, "Settings not saved", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }

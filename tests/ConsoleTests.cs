@@ -30,7 +30,7 @@ namespace Tests
         {
             Helpers.Config(GatewayFixture.Key, this.gateway.Port, new[] { "localhost" }, new[] { "10.0.0.9" }).Save();
             var log = Helpers.NewEventLog();
-            var exe = Helpers.Root("002_QuaneTiaDomainLogonConsoleDebug", "bin", "CONFIGURATION", "net48", "QuaneTiaDomainLogonConsoleDebug.exe");
+            var exe = Helpers.Root("QuaneTiaDomainLogonConsoleDebug", "bin", "CONFIGURATION", "net48", "QuaneTiaDomainLogonConsoleDebug.exe");
             var program = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"")
             {
                 UseShellExecute = false,

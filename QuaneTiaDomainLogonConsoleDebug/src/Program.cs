@@ -8,15 +8,15 @@ namespace QuaneTia.DomainLogon.ConsoleDebug
     {
         static void Main(string[] args)
         {
-            LogonProcessor lonProcessor = new LogonProcessor();
+            LogonProcessor logonProcessor = new LogonProcessor();
             // The handler is attached after the processor is built, so any sign-in raised while
             // the constructor runs is not printed.
-            lonProcessor.LogonListener.Logon += Listener_Logon;
-            lonProcessor.LogonAPISuccess += Processor_LogonAPISuccess;
-            lonProcessor.LogonAPIError += Processor_LogonAPIError;
-            lonProcessor.LogonAPIException += Processor_LogonAPIException;
-            lonProcessor.LogonExcluded += Processor_LogonExcluded;
-            lonProcessor.LogonProcessorException += Processor_LogonProcessorException;
+            logonProcessor.LogonListener.Logon += Listener_Logon;
+            logonProcessor.LogonAPISuccess += Processor_LogonAPISuccess;
+            logonProcessor.LogonAPIError += Processor_LogonAPIError;
+            logonProcessor.LogonAPIException += Processor_LogonAPIException;
+            logonProcessor.LogonExcluded += Processor_LogonExcluded;
+            logonProcessor.LogonProcessorException += Processor_LogonProcessorException;
             Console.WriteLine($"Listening (ENTER to exit)");
             // Blocks the main thread so the process stays alive while events keep arriving from
             // the processor; pressing Enter ends Main and the program.

@@ -111,11 +111,11 @@ namespace QuaneTia.DomainLogon.Listener
 
                 Console.WriteLine($"Sending to host {host}");
 
-                Client apiClient = new QuaneTia.LogonAPI.Client.Client(host, Config.GatewayAPIKey);
+                Client apiClient = new Client(host, Config.GatewayAPIKey);
 
                 apiClient.LogonAsync(e.Username, e.IPAddress).ContinueWith(task =>
                 {
-                    HttpResponseMessage response = new HttpResponseMessage();
+                    HttpResponseMessage response;
 
                     try
                     {
